@@ -56,19 +56,10 @@ namespace IOTModuleProgrammer_dotNETFramework
                 return;
             }
 
-            // A new logger is made before any check. Early returns below leave it open without
-            // starting the worker, so the completed handler never closes it for that attempt.
-            txtLogger = new TxtLoggerClass();
-
-            controls.SetButtonText(controls.button_Start, "CANCEL");
             controls.SetTextBox(controls.textBox_ReadMAC, "");
             controls.SetTextBox(controls.textBox_Log, "");
 
-            txtLogger.Open(programPaths.exe_path);
-
             deviceInfo.com = controls.ComboGetSelectedItem(controls.comboBox_COM) as string;
-            // Returns before the worker starts, so the button keeps the CANCEL text until a later
-            // run completes.
             if (deviceInfo.com == null || deviceInfo.com == "")
             {
                 controls.UpdateProgressBar(controls.progressBar_Process, 0);
@@ -168,6 +159,12 @@ namespace IOTModuleProgrammer_dotNETFramework
 
             controls.SetTextBox(controls.textBox_Log, "Process start");
 
+            // Only a run that starts gets the CANCEL label and a log; the completed handler closes
+            // the log and puts START back.
+            txtLogger = new TxtLoggerClass();
+            txtLogger.Open(programPaths.exe_path);
+            controls.SetButtonText(controls.button_Start, "CANCEL");
+
             // Everything DoWork reads from deviceInfo must be set by now, because the worker reads
             // it from another thread without locking.
             backgroundWorker.RunWorkerAsync();
@@ -262,8 +259,8 @@ namespace IOTModuleProgrammer_dotNETFramework
                 controls.UpdateTextBox(controls.textBox_Log, step_title);
 
                 // The -99 sentinel means a step that ends without an Exited callback still counts
-                // as failed. Only read MAC and certificate generation reset it. The later steps
-                // rely on the value left behind by the step before.
+                // as failed. Only read MAC and certificate generation reset it here; the merge
+                // step resets it itself, and the other steps set it when their tool exits.
                 deviceInfo.val_exit_code = -99;
                 ProcessReadMacClass processReadMacClass = new ProcessReadMacClass(controls, programPaths, deviceInfo, txtLogger);
                 processReadMacClass.Start();

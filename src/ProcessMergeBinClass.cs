@@ -114,6 +114,7 @@ namespace IOTModuleProgrammer_dotNETFramework
         {
             // The offset is typed as hex. For example, "1000" gives 4096, and the saved file is
             // 4194304 - 4096 = 4190208 bytes long.
+            deviceInfo.val_exit_code = -99;
             int offset = Convert.ToInt32(controls.textBox_BinOffset.Text, 16);
             byte[] buffer = new byte[4194304];
             for (int i=0; i<buffer.Length; i++)
@@ -178,6 +179,7 @@ namespace IOTModuleProgrammer_dotNETFramework
             File.WriteAllBytes(fileName, resBytes);
 
             controls.UpdateTextBox(controls.textBox_Log, "Operation completed");
+            deviceInfo.val_exit_code = 0;
         }
 
         //UI
