@@ -126,15 +126,18 @@ namespace IOTModuleProgrammer_dotNETFramework
 
         /// <summary>
         /// The order is fixed: the CRT needs the CSR file, the CSV refers to the combined CRT path,
-        /// and the NVS binary is built from the CSV. Exit codes are not checked between steps.
+        /// and the NVS binary is built from the CSV. A failing openssl step ends the chain, and its
+        /// exit code is the result.
         /// </summary>
         private void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             //Create CSR file
             ProcessStep_GenerateCSR();
+            if (cmd.ExitCode != 0) return;
 
             //Create CRT file
             ProcessStep_GenerateCRT();
+            if (cmd.ExitCode != 0) return;
 
             //Create NVS CSV
             ProcessStep_GenerateNVS();
