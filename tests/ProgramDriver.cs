@@ -53,6 +53,13 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
         /// </summary>
         public string Run(string operation, string port, string board = "AT", string app = "", string cert = "", string offset = null, string mac = "")
         {
+            Start(operation, port, board, app, cert, offset, mac);
+            Pump(() => Controls.button_Start.Text == "START");
+            return Controls.textBox_Log.Text;
+        }
+
+        public void Start(string operation, string port, string board = "AT", string app = "", string cert = "", string offset = null, string mac = "")
+        {
             if (port != null) Controls.comboBox_COM.Items.Add(port);
             Controls.comboBox_COM.SelectedItem = port;
             Controls.comboBox_Operation.SelectedItem = operation;
@@ -62,8 +69,6 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
             Controls.textBox_CertBinFileName.Text = cert;
             Controls.textBox_MAC.Text = mac;
             Controls.button_Start.PerformClick();
-            Pump(() => Controls.button_Start.Text == "START");
-            return Controls.textBox_Log.Text;
         }
 
         public static void Pump(Func<bool> done)
