@@ -112,9 +112,9 @@ namespace IOTModuleProgrammer_dotNETFramework
         /// </summary>
         private void MergeBinaries()
         {
+            deviceInfo.val_exit_code = -99;
             // The offset is typed as hex. For example, "1000" gives 4096, and the saved file is
             // 4194304 - 4096 = 4190208 bytes long.
-            deviceInfo.val_exit_code = -99;
             int offset = Convert.ToInt32(controls.textBox_BinOffset.Text, 16);
             byte[] buffer = new byte[4194304];
             for (int i=0; i<buffer.Length; i++)
