@@ -5,6 +5,7 @@
 // operator's real esptool.exe goes in its place.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -42,8 +43,7 @@ namespace EsptoolStandIn
             }
             if (port == null) throw new ArgumentException("no serial port given (-p PORT)");
             string command = i < args.Length ? args[i] : "";
-            string[] values = new string[args.Length - Math.Min(i + 1, args.Length)];
-            Array.Copy(args, args.Length - values.Length, values, 0, values.Length);
+            string[] values = args.Skip(i + 1).ToArray();
 
             int needed = command == "read_mac" || command == "erase_flash" ? 0 : command == "write_flash" ? 2 : command == "read_flash" ? 3 : -1;
             if (needed < 0) throw new ArgumentException("unknown command '" + command + "'");
