@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Diagnostics;
 using System.ComponentModel;
 using System.Management;
@@ -147,15 +148,14 @@ namespace IOTModuleProgrammer_dotNETFramework
 
         }
         /// <summary>
-        /// The CSR uses the fixed device key from cert_material. OU carries the serial number and
-        /// CN carries the MAC, so every module shares one key pair and differs only in subject.
+        /// The CSR comes with a new P-256 key for this module, written unencrypted beside it as
+        /// mac + ".key". OU carries the serial number and CN carries the MAC.
         /// </summary>
         private void ProcessStep_GenerateCSR()
         {            
             controls.UpdateTextBox(controls.textBox_Log, "---------------- Generate CSR file");
             
-            string key_path = Path.Combine(programPaths.exe_path, "cert_material");
-            key_path = Path.Combine(key_path, "deviceIxridex.key");
+            string key_path = Path.Combine(deviceInfo.cert_gen_path, deviceInfo.mac + ".key");
             // deviceInfo.mac must already be set, normally by the esptool MAC parser; otherwise
             // the file name is just ".csr".
             string out_csr_path = Path.Combine(deviceInfo.cert_gen_path, deviceInfo.mac + ".csr");
@@ -164,7 +164,7 @@ namespace IOTModuleProgrammer_dotNETFramework
             cmd.StartInfo.FileName = programPaths.openssl_exe_path;            
             // serial_number and mac go through SafeArg because they sit inside the quoted -subj
             // value. The paths are quoted but not sanitised.
-            cmd.StartInfo.Arguments = "req -new -subj \"/C=IT/ST=Italy/L=Milan/O=IxridexEurope/OU=" + SafeArg(deviceInfo.serial_number) + "/CN=" + SafeArg(deviceInfo.mac) + "\" -key \"" + key_path + "\" -out \"" + out_csr_path + "\" -config \"" + programPaths.openssl_cfg_path + "\"";
+            cmd.StartInfo.Arguments = "req -new -subj \"/C=IT/ST=Italy/L=Milan/O=IxridexEurope/OU=" + SafeArg(deviceInfo.serial_number) + "/CN=" + SafeArg(deviceInfo.mac) + "\" -newkey ec -pkeyopt ec_paramgen_curve:prime256v1 -nodes -keyout \"" + key_path + "\" -out \"" + out_csr_path + "\" -config \"" + programPaths.openssl_cfg_path + "\"";
             cmd.StartInfo.UseShellExecute = false;
             cmd.StartInfo.CreateNoWindow = true;
             cmd.StartInfo.RedirectStandardOutput = true;
@@ -266,12 +266,12 @@ namespace IOTModuleProgrammer_dotNETFramework
             // form.
             root_ca_path = root_ca_path.Replace("/", "\\");
 
-            string key_path = Path.Combine(programPaths.exe_path, "cert_material");
-            key_path = Path.Combine(key_path, "deviceIxridex.key");
+            // The module's own key from the CSR step; the .key.bin form is the same key in DER, the
+            // PEM body decoded.
+            string key_path = Path.Combine(deviceInfo.cert_gen_path, deviceInfo.mac + ".key");
+            string key_bin_path = key_path + ".bin";
+            File.WriteAllBytes(key_bin_path, Convert.FromBase64String(string.Concat(File.ReadAllLines(key_path).Where(line => !line.StartsWith("-----")))));
             key_path = key_path.Replace("/", "\\");
-
-            string key_bin_path = Path.Combine(programPaths.exe_path, "cert_material");
-            key_bin_path = Path.Combine(key_bin_path, "deviceIxridex.key.bin");
             key_bin_path = key_bin_path.Replace("/", "\\");
 
             string device_crt_path = Path.Combine(deviceInfo.cert_gen_path, deviceInfo.mac + "AndIxridexCA.crt");

@@ -53,6 +53,17 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
                 Assert.Equal(0x3000, image.Length);
                 Assert.Contains(chain, Encoding.UTF8.GetString(image));
                 Assert.Equal(nvs, program.Controls.textBox_CertBinFileName.Text);
+
+                // The certificate carries the module's own key, which also goes to the image in DER;
+                // the next module gets another key.
+                string key = Path.Combine(folder, mac + ".key");
+                string publicKey = Openssl(program, "x509 -noout -pubkey -in \"" + crt + "\"");
+                Assert.Equal(publicKey, Openssl(program, "pkey -pubout -in \"" + key + "\""));
+                Assert.Equal(publicKey, Openssl(program, "pkey -pubout -inform DER -in \"" + key + ".bin\""));
+                string other = "aa-bb-cc-00-00-03";
+                string otherFolder = Folder(program, other);
+                program.Run("Generate Certificates Only", "COMgen", mac: other);
+                Assert.NotEqual(publicKey, Openssl(program, "x509 -noout -pubkey -in \"" + Path.Combine(otherFolder, other + ".crt") + "\""));
             }
         }
 
@@ -113,6 +124,7 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
                 string folder = Folder(program, mac);
                 string material = Path.Combine(program.Paths.exe_path, "cert_material").Replace("/", "\\") + "\\";
                 string chain = Path.Combine(folder, mac + "AndIxridexCA.crt").Replace("/", "\\");
+                string key = Path.Combine(folder, mac + ".key").Replace("/", "\\");
                 string serial = program.Controls.textBox_SN.Text;
 
                 program.Controls.comboBox_AWS.SelectedItem = "PROD";
@@ -120,7 +132,7 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
                 Assert.Equal(new[] { "key,type,encoding,value", "nvs_ext,namespace,,",
                     "aws-root-ca.pem,file,binary," + material + "AmazonRootCA1.pem",
                     "device.pem.crt,file,binary," + chain,
-                    "device.pem.key,file,binary," + material + "deviceIxridex.key.bin",
+                    "device.pem.key,file,binary," + key + ".bin",
                     "host-address,data,binary,prod-endpoint.iot.example", "host-port,data,binary,8883" },
                     File.ReadAllLines(Path.Combine(folder, mac + "_nvs_ext.csv")));
 
@@ -128,7 +140,7 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
                 Assert.Equal(new[] { "key,type,encoding,value", "cert,namespace,,",
                     "rootca,file,binary," + material + "AmazonRootCA1.pem",
                     "cert,file,binary," + chain,
-                    "priv,file,binary," + material + "deviceIxridex.key",
+                    "priv,file,binary," + key,
                     "serial,data,binary," + serial },
                     File.ReadAllLines(Path.Combine(folder, mac + "_VOICE_nvs_ext.csv")));
                 Assert.Equal(0x10000, new FileInfo(Path.Combine(folder, mac + "_VOICE_nvs_ext.bin")).Length);
