@@ -211,7 +211,8 @@ namespace IOTModuleProgrammer_dotNETFramework
                 if (txtLogger != null)
                     txtLogger.AddLog("---------------- OPERATION CANCELLED ----------------");
             }
-            else if (e.Error != null)
+            // A step that fails ends DoWork normally, leaving its non-zero exit code behind.
+            else if (e.Error != null || deviceInfo.val_exit_code != 0)
             {
                 Console.WriteLine("There was an error running the process. The thread aborted");
                 controls.UpdateTextBox(controls.textBox_Log, "---------------- ERROR DURING OPERATION - ABORTED ----------------");
@@ -259,8 +260,8 @@ namespace IOTModuleProgrammer_dotNETFramework
                 controls.UpdateTextBox(controls.textBox_Log, step_title);
 
                 // The -99 sentinel means a step that ends without an Exited callback still counts
-                // as failed. Only read MAC and certificate generation reset it here; the merge
-                // step resets it itself, and the other steps set it when their tool exits.
+                // as failed. Only read MAC and certificate generation reset it here; the other
+                // steps reset it themselves when they begin.
                 deviceInfo.val_exit_code = -99;
                 ProcessReadMacClass processReadMacClass = new ProcessReadMacClass(controls, programPaths, deviceInfo, txtLogger);
                 processReadMacClass.Start();

@@ -119,6 +119,8 @@ namespace IOTModuleProgrammer_dotNETFramework
 
         private void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
+            // Cmd_Exited sets the tool's exit code; a tool that never starts leaves this failure.
+            deviceInfo.val_exit_code = -99;
             ProcessStep_EraseFlash();
         }
 

@@ -128,7 +128,8 @@ namespace IOTModuleProgrammer_dotNETFramework
         /// <summary>
         /// The order is fixed: the CRT needs the CSR file, the CSV refers to the combined CRT path,
         /// and the NVS binary is built from the CSV. A failing openssl step ends the chain, and its
-        /// exit code is the result.
+        /// exit code is the result. Before each later tool the code is set to -99 again, so a tool
+        /// that never starts is a failure and not the earlier step's success.
         /// </summary>
         private void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -137,6 +138,7 @@ namespace IOTModuleProgrammer_dotNETFramework
             if (cmd.ExitCode != 0) return;
 
             //Create CRT file
+            deviceInfo.val_exit_code = -99;
             ProcessStep_GenerateCRT();
             if (cmd.ExitCode != 0) return;
 
@@ -144,6 +146,7 @@ namespace IOTModuleProgrammer_dotNETFramework
             ProcessStep_GenerateNVS();
 
             //Create NVS BIN
+            deviceInfo.val_exit_code = -99;
             ProcessStep_GenerateNVSBinary();
 
         }

@@ -173,6 +173,8 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
                 string log = program.Run("Program App and Certificate (existing)", "COMfail", app: app, cert: cert, offset: "0x400000");
                 Assert.Contains("reach past the 4MB flash", log);
                 Assert.Contains("------ ERROR ------", log);
+                Assert.Contains("ERROR DURING OPERATION", log);
+                Assert.DoesNotContain("OPERATION COMPLETED", log);
                 Assert.DoesNotContain("STEP 3", log);
                 Assert.All(program.Flash("COMfail"), b => Assert.Equal(0xFF, b));
             }

@@ -21,6 +21,31 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
             }
         }
 
+        /// <summary>
+        /// A tool that can't start fails its step, though the run before it (here the program's
+        /// start) left a success behind.
+        /// </summary>
+        [Theory]
+        [InlineData("Erase entire chip", false)]
+        [InlineData("Program Custom Binary (no erase)", false)]
+        [InlineData("Program Certificate Only (existing)", false)]
+        [InlineData("Read entire chip", true)]
+        [InlineData("Read certificates", true)]
+        [InlineData("Generate Certificates Only", false)]
+        public void ToolThatCannotStartFailsTheRun(string operation, bool fileDialog)
+        {
+            using (ProgramDriver program = new ProgramDriver())
+            {
+                string binary = Binary("nostart.bin", 0x3000);
+                program.Paths.esptool_exe_path = Path.Combine(WorkFolder, "no-esptool.exe");
+                program.Paths.nvs_gen_exe_path = Path.Combine(WorkFolder, "no-nvs_partition_gen.exe");
+                if (fileDialog) program.AnswerFileDialog(true);
+                string log = program.Run(operation, "COMnostart", app: binary, cert: binary, mac: "aa-bb-cc-00-00-04");
+                Assert.Contains("------ ERROR ------", log);
+                Assert.DoesNotContain("OPERATION COMPLETED", log);
+            }
+        }
+
         [Fact]
         public void MergeReportsItsOwnResult()
         {
