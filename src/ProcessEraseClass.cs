@@ -58,11 +58,12 @@ namespace IOTModuleProgrammer_dotNETFramework
         }
 
         /// <summary>
-        /// cmd is assigned inside DoWork, so an Abort right after Start can find it still null.
+        /// cmd is assigned inside DoWork, so an Abort right after Start can find it still null, with
+        /// no tool to stop yet.
         /// </summary>
         public void Abort()
         {
-            if (backgroundWorker.IsBusy == true)
+            if (backgroundWorker.IsBusy == true && cmd != null)
             {
                 KillProcessAndChildrens(cmd.Id);
             }
@@ -94,7 +95,9 @@ namespace IOTModuleProgrammer_dotNETFramework
                 {
                     KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"])); //kill child processes(also kills childrens of childrens etc.)
                 }
+                processCollection.Dispose();
             }
+            processSearcher.Dispose();
         }
 
         private void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)

@@ -61,7 +61,7 @@ namespace IOTModuleProgrammer_dotNETFramework
         /// </summary>
         public void Abort()
         {
-            if (backgroundWorker.IsBusy)
+            if (backgroundWorker.IsBusy && cmd != null)
             {                
                 KillProcessAndChildrens(cmd.Id);
             }
@@ -94,7 +94,9 @@ namespace IOTModuleProgrammer_dotNETFramework
                 {
                     KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));  //kill child processes(also kills childrens of childrens etc.)
                 }
+                processCollection.Dispose();
             }
+            processSearcher.Dispose();
         }
 
         /// <summary>

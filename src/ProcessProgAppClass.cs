@@ -56,7 +56,7 @@ namespace IOTModuleProgrammer_dotNETFramework
         /// </summary>
         public void Abort()
         {
-            if (backgroundWorker.IsBusy)
+            if (backgroundWorker.IsBusy && cmd != null)
             {
                 KillProcessAndChildrens(cmd.Id);
             }
@@ -83,7 +83,9 @@ namespace IOTModuleProgrammer_dotNETFramework
                 {
                     KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));  //kill child processes(also kills childrens of childrens etc.)
                 }
+                processCollection.Dispose();
             }
+            processSearcher.Dispose();
         }
 
         private static string SafeArg(object value)

@@ -51,11 +51,11 @@ namespace IOTModuleProgrammer_dotNETFramework
         }
 
         /// <summary>
-        /// Kills esptool and its children. cmd is null before the first Start.
+        /// Kills esptool and its children. cmd is null until DoWork has created the process.
         /// </summary>
         public void Abort()
         {
-            if (backgroundWorker.IsBusy)
+            if (backgroundWorker.IsBusy && cmd != null)
             {
                 KillProcessAndChildrens(cmd.Id);
             }
@@ -82,7 +82,9 @@ namespace IOTModuleProgrammer_dotNETFramework
                 {
                     KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));  //kill child processes(also kills childrens of childrens etc.)
                 }
+                processCollection.Dispose();
             }
+            processSearcher.Dispose();
         }
 
         private static string SafeArg(object value)

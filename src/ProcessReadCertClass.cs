@@ -60,7 +60,7 @@ namespace IOTModuleProgrammer_dotNETFramework
         /// </summary>
         public void Abort()
         {
-            if (this.backgroundWorker.IsBusy)
+            if (this.backgroundWorker.IsBusy && this.cmd != null)
             {
                 KillProcessAndChildrens(this.cmd.Id);
             }
@@ -98,7 +98,9 @@ namespace IOTModuleProgrammer_dotNETFramework
                 {
                     KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));
                 }
+                processCollection.Dispose();
             }
+            processSearcher.Dispose();
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace IOTModuleProgrammer_dotNETFramework
         /// </summary>
         public void Abort()
         {
-            if (this.backgroundWorker.IsBusy)
+            if (this.backgroundWorker.IsBusy && this.cmd != null)
             {
                 KillProcessAndChildrens(this.cmd.Id);
             }
@@ -96,7 +96,9 @@ namespace IOTModuleProgrammer_dotNETFramework
                 {
                     KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));
                 }
+                processCollection.Dispose();
             }
+            processSearcher.Dispose();
         }
 
         private void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string query;
 
@@ -43,9 +43,14 @@ namespace System.Management
             }
             return new ManagementObjectCollection(children);
         }
+
+        public void Dispose()
+        {
+            // Holds nothing to release: each Get reads /proc afresh.
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -57,6 +62,11 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+            objects.Clear();
         }
     }
 
