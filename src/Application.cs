@@ -63,8 +63,8 @@ namespace IOTModuleProgrammer_dotNETFramework
             label_SelectCOM.Text = "Select COM";
             label_SelectCOM.AutoSize = true;
             comboBox_COM = new ComboBox();
-            // Refreshing on DropDown clears and reselects the item, so whatever port the operator
-            // chose before is replaced by the first port in the list.
+            // Refreshing on DropDown rebuilds the list and keeps the port the operator chose
+            // while it is still there.
             comboBox_COM.DropDown += new System.EventHandler(this.ComboBox_COM_DropDown);
             RefreshCOM();
             label_SelectOp = new Label();
@@ -357,7 +357,9 @@ namespace IOTModuleProgrammer_dotNETFramework
         void RefreshCOM()
         {
             // The list is rebuilt each time the drop-down opens so that ports plugged in after
-            // start appear; the first port is preselected, or none when no port exists.
+            // start appear; the chosen port stays selected, else the first, or none when no port
+            // exists.
+            string chosen = comboBox_COM.SelectedItem as string;
             comboBox_COM.Text = "";
             comboBox_COM.Items.Clear();
             string[] portNames = System.IO.Ports.SerialPort.GetPortNames();
@@ -367,7 +369,7 @@ namespace IOTModuleProgrammer_dotNETFramework
             }
             if (comboBox_COM.Items.Count > 0)
             {
-                comboBox_COM.SelectedIndex = 0;
+                comboBox_COM.SelectedIndex = Math.Max(0, Array.IndexOf(portNames, chosen));
                 return;
             }
             comboBox_COM.SelectedItem = null;

@@ -53,6 +53,7 @@ namespace IOTModuleProgrammer_dotNETFramework
             Bitmap bmp = new Bitmap(System.IO.Path.Combine(System.IO.Path.Combine(programPaths.exe_path, "res"), "icon.png"));
             
             form.Icon = Icon.FromHandle(bmp.GetHicon());
+            bmp.Dispose();
         }
 
         public static Icon IconFromImage(System.Drawing.Image img)

@@ -4,7 +4,8 @@ using System.IO;
 namespace IOTModuleProgrammer_dotNETFramework
 {
     /// <summary>
-    /// Writes log lines to a timestamped file; until Open is called AddLog does nothing.
+    /// Writes log lines to a timestamped file; until Open is called, and after Close, AddLog does
+    /// nothing.
     /// </summary>
     class TxtLoggerClass
     {
@@ -57,6 +58,7 @@ namespace IOTModuleProgrammer_dotNETFramework
             {
                 sr?.Flush();
                 sr?.Close();
+                sr = null;
             }
             catch (Exception e)
             {

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -26,6 +28,31 @@ namespace IOTModuleProgrammer_dotNETFramework.Tests
                 Assert.StartsWith("00000000" + DateTime.Now.ToString("yy"), c.textBox_SN.Text);
                 Assert.EndsWith("0001", c.textBox_SN.Text);
                 Assert.NotNull(program.Form.Icon);
+            }
+        }
+
+        [Fact]
+        public void OpeningThePortListAgainKeepsTheChosenPort()
+        {
+            // Two more ports for the machine to list, as plugged-in USB adapters are.
+            string[] ports = { "/dev/ttyUSBiot1", "/dev/ttyUSBiot2" };
+            foreach (string port in ports) File.WriteAllText(port, "");
+            try
+            {
+                using (ProgramDriver program = new ProgramDriver())
+                {
+                    ComboBox list = program.Controls.comboBox_COM;
+                    MethodInfo openList = typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.Instance | BindingFlags.NonPublic);
+                    openList.Invoke(list, new object[] { EventArgs.Empty });
+                    list.SelectedIndex = list.Items.Count - 1;
+                    object chosen = list.SelectedItem;
+                    openList.Invoke(list, new object[] { EventArgs.Empty });
+                    Assert.Equal(chosen, list.SelectedItem);
+                }
+            }
+            finally
+            {
+                foreach (string port in ports) File.Delete(port);
             }
         }
     }
