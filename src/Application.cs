@@ -591,7 +591,7 @@ namespace IOTModuleProgrammer_dotNETFramework
                 }
                 else
                 {
-                    return control.Text as string;
+                    return control.Text;
                 }
             }
             catch (System.Exception e)

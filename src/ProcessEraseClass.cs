@@ -176,8 +176,7 @@ namespace IOTModuleProgrammer_dotNETFramework
                 // "24-0a-c4-12-34-56". flag_mac_read keeps later lines from overwriting it.
                 if(deviceInfo.flag_mac_read == false && data.Contains("MAC: ") == true)
                 {
-                    string macread = data.Replace("MAC: ", "").Replace(":", "-").Trim().ToLower();
-                    deviceInfo.mac = macread;
+                    deviceInfo.mac = data.Replace("MAC: ", "").Replace(":", "-").Trim().ToLower();
                     deviceInfo.flag_mac_read = true;
                     Console.WriteLine("Read MAC: " + deviceInfo.mac);
                 }

@@ -173,8 +173,7 @@ namespace IOTModuleProgrammer_dotNETFramework
                 {
                     if (outputLine.Contains("MAC: "))
                     {
-                        string macTmp = outputLine.Replace("MAC: ", "").Replace(":", "-").Trim().ToLower();
-                        deviceInfo.mac = macTmp;
+                        deviceInfo.mac = outputLine.Replace("MAC: ", "").Replace(":", "-").Trim().ToLower();
                         deviceInfo.flag_mac_read = true;
 
                         Console.WriteLine("Read MAC: " + deviceInfo.mac);

@@ -181,8 +181,7 @@ namespace IOTModuleProgrammer_dotNETFramework
                 {
                     if (line.Contains("MAC: "))
                     {
-                        string out_val = line.Replace("MAC: ", "").Replace(":", "-").Trim().ToLower();
-                        deviceInfo.mac = out_val;
+                        deviceInfo.mac = line.Replace("MAC: ", "").Replace(":", "-").Trim().ToLower();
                         deviceInfo.flag_mac_read = true;
                         Console.WriteLine("Read MAC: " + deviceInfo.mac);
                     }
