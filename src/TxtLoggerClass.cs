@@ -9,12 +9,12 @@ namespace IOTModuleProgrammer_dotNETFramework
     /// </summary>
     class TxtLoggerClass
     {
-        private StreamWriter sr;
-        private readonly object srLock = new object();
+        private StreamWriter sw;
+        private readonly object swLock = new object();
 
         public TxtLoggerClass()
         {
-            sr = null;
+            sw = null;
         }
 
         /// <summary>
@@ -23,16 +23,15 @@ namespace IOTModuleProgrammer_dotNETFramework
         public void Open(string in_exe_path)
         {
             // close stream //
-            sr?.Flush();
-            sr?.Close();
+            sw?.Flush();
+            sw?.Close();
             // new stream //
-            string exe_path = in_exe_path;
             // Ten-thousandths of a second keep the file names apart when Open is called
             // repeatedly.
             string log_file_name = "log_" + DateTime.Now.ToString("yyyy_MM_dd_HH-mm-ss-ffff") + ".txt";
-            exe_path = Path.Combine(exe_path, log_file_name);
-            if (File.Exists(exe_path)) { File.Delete(exe_path); }
-            sr = new StreamWriter(exe_path);
+            string log_path = Path.Combine(in_exe_path, log_file_name);
+            if (File.Exists(log_path)) { File.Delete(log_path); }
+            sw = new StreamWriter(log_path);
         }
 
         public void AddLog(string str)
@@ -41,9 +40,9 @@ namespace IOTModuleProgrammer_dotNETFramework
             {
                 // Output and error lines arrive on different threads, so writes are serialized
                 // here.
-                lock (srLock)
+                lock (swLock)
                 {
-                    sr?.WriteLine(str);
+                    sw?.WriteLine(str);
                 }
             }
             catch (Exception e)
@@ -56,9 +55,9 @@ namespace IOTModuleProgrammer_dotNETFramework
         {
             try
             {
-                sr?.Flush();
-                sr?.Close();
-                sr = null;
+                sw?.Flush();
+                sw?.Close();
+                sw = null;
             }
             catch (Exception e)
             {
